@@ -11,11 +11,12 @@ using Microsoft.TeamFoundation.Client;
 using Microsoft.VisualStudio.CommandBars;
 using Microsoft.VisualStudio.TeamFoundation;
 using Microsoft.VisualStudio.TeamFoundation.WorkItemTracking;
+using Process = System.Diagnostics.Process;
 
 namespace SearchWorkItems
 {
     /// <summary>The object for implementing an Add-in.</summary>
-    public class Connect : IDTExtensibility2, IDTCommandTarget
+    public partial class Connect : IDTExtensibility2, IDTCommandTarget
     {
         private const string WorkItemTrackingDocumentService =
             @"Microsoft.VisualStudio.TeamFoundation.WorkItemTracking.DocumentService";
@@ -39,6 +40,44 @@ namespace SearchWorkItems
             // The full type name is the prefix for every command name, for example
             // "SearchWorkItems.Connect.SearchWorkItems".
             _className = this.GetType().FullName;
+        }
+
+        /// <summary>Implements the OnConnection method of the IDTExtensibility2 interface. Receives notification that the Add-in is being loaded.</summary>
+        /// <param term='application'>Root object of the host application.</param>
+        /// <param term='connectMode'>Describes how the Add-in is being loaded.</param>
+        /// <param term='addInInst'>Object representing this Add-in.</param>
+        /// <param term='custom'>Array of parameters that are host application specific.</param>
+        /// <seealso class='IDTExtensibility2' />
+        public void OnConnection(object application, ext_ConnectMode connectMode, object addInInst, ref System.Array custom)
+        {
+            _applicationObject = (DTE2)application;
+            _addInInstance = (AddIn)addInInst;
+            _settings = Settings.Default;
+
+            // The commands and their controls are added when the host sets up the add-in's user
+            // interface. AddCommand skips a command that exists already.
+            if (connectMode == ext_ConnectMode.ext_cm_UISetup)
+            {
+                CommandBars commandBars = (CommandBars)_applicationObject.CommandBars;
+                CommandBar toolbar;
+                try
+                {
+                    // A toolbar left by an earlier setup is used again.
+                    toolbar = commandBars[Resources.ToolbarName];
+                }
+                catch (ArgumentException)
+                {
+                    toolbar = commandBars.Add(Resources.ToolbarName, MsoBarPosition.msoBarTop, Type.Missing, false);
+                }
+                CommandBar toolsMenu = commandBars["Tools"];
+
+                // The combo box hands the typed text to Exec as varIn.
+                AddCommand(toolbar, null, "SearchWorkItems", "Search Work Items", "Type a work item number or the text to search for",
+                    vsCommandControlType.vsCommandControlTypeMRUCombo, 0, 1, vsCommandStyle.vsCommandStyleComboCaseSensitive, 0);
+                AddCommand(toolbar, toolsMenu, "AboutSearchWorkItems", "About Search Work Items", "About Search Work Items",
+                    vsCommandControlType.vsCommandControlTypeButton, 1, 2,
+                    _settings.ShowToolbarText ? vsCommandStyle.vsCommandStylePictAndText : vsCommandStyle.vsCommandStylePict, 59);
+            }
         }
 
         /// <summary>Implements the QueryStatus method of the IDTCommandTarget interface. This is called when the command's availability is updated</summary>
@@ -287,7 +326,7 @@ namespace SearchWorkItems
             {
                 // The host throws ArgumentException when no command has this name. That case is
                 // treated the same as a missing command, so it gets created below.
-                command = comms.Item(key, 0);
+                command = comms.Item(_className + "." + key, 0);
             }
             catch (ArgumentException) { }
 
