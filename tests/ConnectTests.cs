@@ -15,6 +15,7 @@ namespace SearchWorkItems.Tests
     {
         private const string Server = "http://localhost:8080/tfs";
         private static readonly string Folder = Path.GetDirectoryName(typeof(Host).Assembly.Location);
+        private static readonly string AddInFile = Path.Combine(Folder, "SearchWorkItems.AddIn");
         private readonly TextWriter _console = Console.Out;
         private readonly StringWriter _shown = new StringWriter();
         private readonly Host _host;
@@ -33,7 +34,7 @@ namespace SearchWorkItems.Tests
         private static Host Connected(string project)
         {
             Host host = new Host(Server, project);
-            host.Load(Path.Combine(Folder, "SearchWorkItems.AddIn"));
+            host.Load(AddInFile);
             return host;
         }
 
@@ -67,7 +68,7 @@ namespace SearchWorkItems.Tests
                 "control added: SearchWorkItems.Connect.AboutSearchWorkItems on Tools at 1",
             }, loaded.Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries));
 
-            _host.Load(Path.Combine(Folder, "SearchWorkItems.AddIn"));
+            _host.Load(AddInFile);
             Assert.Equal(loaded, _shown.ToString());
         }
 
