@@ -115,7 +115,19 @@ namespace SearchWorkItems.Tests
         {
             Exec(_host, "SearchWorkItems", "7");
             Exec(_host, "SearchWorkItems", "login page");
-            Assert.Equal(3, _host.Documents.Documents.Count);
+            // A template whose query the server refuses still releases the query it created.
+            string template = Path.Combine(Folder, "SearchTemplate.wiq");
+            string saved = File.ReadAllText(template);
+            File.WriteAllText(template, saved.Replace("<Wiql>SELECT", "<Wiql>SELEC"));
+            try
+            {
+                Assert.Throws<InvalidOperationException>(() => Exec(_host, "SearchWorkItems", "login page"));
+            }
+            finally
+            {
+                File.WriteAllText(template, saved);
+            }
+            Assert.Equal(4, _host.Documents.Documents.Count);
             Assert.All(_host.Documents.Documents, document => Assert.Equal(1, document.Releases));
         }
 

@@ -295,10 +295,11 @@ namespace SearchWorkItems
                 // O''Brien.
                 queryDoc.Name = String.Format(Resources.QueryName, criteria);
 
-                // execute the WIQL query to get the results
-                IResultsDocument results = svc.GetResults(queryDoc, this);
+                IResultsDocument results = null;
                 try
                 {
+                    // execute the WIQL query to get the results
+                    results = svc.GetResults(queryDoc, this);
                     // show the results in the UI
                     svc.ShowResults(results);
                 }
@@ -307,8 +308,10 @@ namespace SearchWorkItems
                     // clean up temporary document resources
                     queryDoc.Release(this);
                     // The query and its results were both created with this object as owner. Each
-                    // must be released so the host can free the temporary documents.
-                    results.Release(this);
+                    // must be released so the host can free the temporary documents; there are no
+                    // results when fetching them failed.
+                    if (results != null)
+                        results.Release(this);
                 }
             }
         }

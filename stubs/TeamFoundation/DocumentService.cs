@@ -1,6 +1,7 @@
 // Stand-in for Team Explorer's work item DocumentService, which no package registry serves. It
 // opens no window and asks no server: what Team Explorer would show, it prints, and each
-// document it hands out counts the Release calls it gets.
+// document it hands out counts the Release calls it gets. Like the server, it refuses to run a
+// query that is not WIQL.
 using System;
 using System.Collections.Generic;
 using Microsoft.TeamFoundation.Client;
@@ -62,6 +63,9 @@ namespace Microsoft.VisualStudio.TeamFoundation.WorkItemTracking
         public IResultsDocument GetResults(IQueryDocument query, object owner)
         {
             Document document = (Document)query;
+            // The server refuses a query that is not WIQL, before it hands out any results.
+            if (!document.Wiql.TrimStart().StartsWith("SELECT", StringComparison.OrdinalIgnoreCase))
+                throw new InvalidOperationException("The query is not valid WIQL.");
             return Hand(new Document { Name = document.Name, Server = document.Server, Project = document.Project, Wiql = document.Wiql });
         }
 
