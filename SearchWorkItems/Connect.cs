@@ -92,7 +92,7 @@ namespace SearchWorkItems
             // prefix, so any command name beginning with that text is also reported as enabled.
             if (neededText == vsCommandStatusTextWanted.vsCommandStatusTextWantedNone)
                 if (commandName == _className + ".SearchWorkItems" || commandName.StartsWith(_className + ".AboutSearchWorkItems"))
-                    status = (vsCommandStatus) vsCommandStatus.vsCommandStatusSupported + (int) vsCommandStatus.vsCommandStatusEnabled;
+                    status = vsCommandStatus.vsCommandStatusSupported + (int) vsCommandStatus.vsCommandStatusEnabled;
         }
 
         /// <summary>
