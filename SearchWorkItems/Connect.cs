@@ -208,16 +208,16 @@ namespace SearchWorkItems
             if (tfsExt == null)
                 return;
 
-            XmlDocument settingsDocument = new XmlDocument();
-            settingsDocument.Load(this.TemplateFilePath);
+            XmlDocument templateDocument = new XmlDocument();
+            templateDocument.Load(this.TemplateFilePath);
             // The template is rewritten with the active server and project before it is opened.
             // This way the query editor opens against the connected project, not whatever was
             // saved in the file before.
-            settingsDocument.DocumentElement["TeamFoundationServer"].InnerText = tfsExt.ActiveProjectContext.DomainUri;
-            settingsDocument.DocumentElement["TeamProject"].InnerText = tfsExt.ActiveProjectContext.ProjectName;
+            templateDocument.DocumentElement["TeamFoundationServer"].InnerText = tfsExt.ActiveProjectContext.DomainUri;
+            templateDocument.DocumentElement["TeamProject"].InnerText = tfsExt.ActiveProjectContext.ProjectName;
             // This overwrites the template file next to the add-in, so the process needs write
             // access to that folder.
-            settingsDocument.Save(this.TemplateFilePath);
+            templateDocument.Save(this.TemplateFilePath);
 
             // Shell execution opens the .wiq file with its registered handler, which is normally
             // the query editor.
@@ -281,13 +281,13 @@ namespace SearchWorkItems
                 // if we didn't find it, do an "Any Field Contains" search for the user-supplied criteria
 
                 // read the WIQ template from the disk
-                XmlDocument settingsDocument = new XmlDocument();
+                XmlDocument templateDocument = new XmlDocument();
                 // The template is read from disk on every search, so edits made through the
                 // template option apply to the next search without restarting.
-                settingsDocument.Load(this.TemplateFilePath);
+                templateDocument.Load(this.TemplateFilePath);
 
                 // get the query text from the template and replace the search token with the user-supplied criteria
-                string queryText = settingsDocument.SelectSingleNode(WiqlXPath).InnerText.Replace(SearchToken, criteria);
+                string queryText = templateDocument.SelectSingleNode(WiqlXPath).InnerText.Replace(SearchToken, criteria);
 
                 // create a temporary WIQL query
                 IQueryDocument queryDoc = svc.CreateQuery(tfs, tfsExt.ActiveProjectContext.ProjectName, false, queryText, this);
